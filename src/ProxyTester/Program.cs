@@ -45,7 +45,7 @@ namespace ProxyTester
 
             try
             {
-                var httpClienthanlder = new HttpClientHandler { Proxy = new WebProxy(proxyPath, true, null, new NetworkCredential(userName, password, domain)) };
+                var httpClienthanlder = new HttpClientHandler { Proxy = new WebProxy(proxyPath + ":" + proxyPort, true, null, new NetworkCredential(userName, password, domain)) };
                 var httpClient = new HttpClient(httpClienthanlder);
                 var result = httpClient.GetAsync("http://api.service.example").Result;
                 if (result.IsSuccessStatusCode)
