@@ -97,7 +97,7 @@ namespace ProxyTester
             LogMessage("Checking for direct connection, no proxy detection logic used...");
             try
             {
-                var httpClient = new HttpClient();
+                var httpClient = new HttpClient(new HttpClientHandler { UseProxy = false });
                 var result = httpClient.GetAsync("http://api.service.example").Result;
                 if (result.IsSuccessStatusCode)
                 {

@@ -12,23 +12,23 @@ namespace ProxyTester.Tests
         [Theory]
         [InlineData("secret", "Connected successfully.\nYour seteup requires the proxy settings to be declared explicitly.")]
         [InlineData("wrong", "Failed to connect. :ProxyAuthenticationRequired")]
-        public void ProxyWithCredentials_RefusesDirectAndDefaultChecks_ManualCheckNeedsTheRightPassword(string password, string manualResult)
+        public void ProxyWithCredentials_RefusesDefaultCheck_ManualCheckNeedsTheRightPassword(string password, string manualResult)
         {
             string output = Run(password, true, out int port);
             int manual = output.IndexOf("Checking for connection manual proxy credentials...");
 
             Assert.Contains("Proxy: http://127.0.0.1:" + port + "/", output);
-            Assert.Equal(2, Count(output.Substring(0, manual), "Failed to connect. :ProxyAuthenticationRequired"));
+            Assert.Equal(1, Count(output.Substring(0, manual), "Failed to connect. :ProxyAuthenticationRequired"));
             Assert.Contains(manualResult, output.Substring(manual));
             Assert.Contains("Tests completed... Press any key to exit.", output);
         }
 
         [Fact]
-        public void ProxyWithoutCredentials_DirectAndDefaultChecksConnect()
+        public void ProxyWithoutCredentials_DefaultCheckConnects_DirectCheckBypassesTheProxy()
         {
             string output = Run("secret", false, out _);
 
-            Assert.Equal(2, Count(output, "Connected successfully.\nYour connection will auto-detect the proxy. No special configuration required."));
+            Assert.Equal(1, Count(output, "Connected successfully.\nYour connection will auto-detect the proxy. No special configuration required."));
         }
 
         // Runs the program as its user does, with http_proxy pointing at the proxy stand-in, and returns what it prints.
