@@ -45,8 +45,8 @@ namespace ProxyTester
 
             try
             {
-                var httpClienthanlder = new HttpClientHandler { Proxy = new WebProxy(proxyPath + ":" + proxyPort, true, null, new NetworkCredential(userName, password, domain)) };
-                var httpClient = new HttpClient(httpClienthanlder);
+                var httpClientHandler = new HttpClientHandler { Proxy = new WebProxy(proxyPath + ":" + proxyPort, true, null, new NetworkCredential(userName, password, domain)) };
+                var httpClient = new HttpClient(httpClientHandler);
                 var result = httpClient.GetAsync("http://api.service.example").Result;
                 if (result.IsSuccessStatusCode)
                 {
@@ -72,8 +72,8 @@ namespace ProxyTester
             {
                 var defaultWebProxy = WebRequest.GetSystemWebProxy();
 
-                var httpClienthanlder = new HttpClientHandler { Proxy = defaultWebProxy };
-                var httpClient = new HttpClient(httpClienthanlder);
+                var httpClientHandler = new HttpClientHandler { Proxy = defaultWebProxy };
+                var httpClient = new HttpClient(httpClientHandler);
                 var result = httpClient.GetAsync("http://api.service.example").Result;
                 if (result.IsSuccessStatusCode)
                 {
