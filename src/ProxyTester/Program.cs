@@ -135,22 +135,22 @@ namespace ProxyTester
 
         #region Log methods
 
-        private static void LogMessage(string p)
+        private static void LogMessage(string message)
         {
             Console.ForegroundColor = ConsoleColor.White;
-            Console.WriteLine(p);
+            Console.WriteLine(message);
         }
 
-        private static void LogSuccess(string p)
+        private static void LogSuccess(string message)
         {
             Console.ForegroundColor = ConsoleColor.Green;
-            Console.WriteLine(p);
+            Console.WriteLine(message);
         }
 
-        static void LogError(string p)
+        static void LogError(string message)
         {
             Console.ForegroundColor = ConsoleColor.Red;
-            Console.WriteLine(p);
+            Console.WriteLine(message);
         }
 
         #endregion
