@@ -118,7 +118,7 @@ namespace ProxyTester
 
         private static void PrintCurrentProxySettings()
         {
-            var request = (HttpWebRequest)WebRequest.Create("http://www.microsoft.com");
+            var request = WebRequest.Create("http://www.microsoft.com");
 
             var proxy = request.Proxy;
 
